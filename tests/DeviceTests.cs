@@ -1,0 +1,96 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Duml;
+
+// The stand-in device at 2801 on a free loopback port, and a parser on a ConnectionSocket to it.
+public class DeviceFixture
+{
+    public static string folder = Directory.CreateTempSubdirectory().FullName;
+    public static byte[] config = RandomNumberGenerator.GetBytes(2500);
+
+    static DeviceFixture()
+    {
+        File.WriteAllBytes(folder + "/cfg.bin", config);
+    }
+
+    public static Device StartDevice(string portOrDevice, string serial = "SN0042")
+    {
+        Device device = new Device("2801", serial, folder + "/cfg.bin", folder + "/uploads");
+        device.Start(portOrDevice);
+        return device;
+    }
+
+    public static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public MsgParser parser;
+
+    public DeviceFixture()
+    {
+        int port = FreePort();
+        StartDevice(port.ToString());
+        parser = new MsgParser(new ConnectionSocket("127.0.0.1", port));
+    }
+}
+
+public class DeviceTests : IClassFixture<DeviceFixture>
+{
+    MsgParser parser;
+    Dm3xx dm3xx;
+
+    public DeviceTests(DeviceFixture fixture)
+    {
+        parser = fixture.parser;
+        dm3xx = new Dm3xx(parser, "2801");
+    }
+
+    [Fact]
+    public void ProbeFindsTheDeviceAfterTheSilentAddresses()
+    {
+        Assert.Equal("2801", Dm3xx.Probe(parser).dst);
+        Assert.Null(Dm3xx.Probe(parser, new[] { "0801", "2700" }));
+    }
+
+    [Fact]
+    public void SerialNumber()
+    {
+        Assert.Equal("SN0042", dm3xx.GetSerial(0));
+        Assert.Null(dm3xx.GetSerial(1));
+        Assert.Equal("SN0042", dm3xx.TestGetSerial());
+    }
+
+    [Fact]
+    public void PlaySound()
+    {
+        Assert.Equal(0, dm3xx.PlaySound(1));
+    }
+
+    [Fact]
+    public void ConfigFileComesWholeInChunks()
+    {
+        Assert.Equal(DeviceFixture.config, dm3xx.CommonGetCfgFile(3));
+        Assert.Null(dm3xx.CommonGetCfgFile(9));
+    }
+
+    [Fact]
+    public void UploadIsWrittenOnlyWithItsMd5()
+    {
+        byte[] file = RandomNumberGenerator.GetBytes(3456);
+        Assert.True(dm3xx.FileTransReq((uint)file.Length, "fw.bin") > 0);
+        for (int i = 0; i * 1000 < file.Length; i++)
+        {
+            byte[] chunk = file.Skip(i * 1000).Take(1000).ToArray();
+            Assert.Equal(0, dm3xx.FileTransData((uint)i, chunk, chunk.Length));
+        }
+        Assert.NotEqual(0, dm3xx.FileTransChecksum(new byte[16]));
+        Assert.Equal(0, dm3xx.FileTransChecksum(MD5.HashData(file)));
+        Assert.Equal(file, File.ReadAllBytes(DeviceFixture.folder + "/uploads/fw.bin"));
+    }
+}

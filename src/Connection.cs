@@ -63,7 +63,7 @@ namespace Duml
                         if (OpenConnection())
                             connected = true; 
                         else
-                            connected = false;
+                            throw new Exception("The connection did not open.");
                             
                         if (debug)
                             Console.WriteLine("Connection active.");
@@ -71,8 +71,8 @@ namespace Duml
                     catch (Exception)
                     {
                         count++;
-                        // Only an open that throws is counted. The message prints once, on the
-                        // 20th such failure, roughly twenty seconds in.
+                        // An open that throws or returns false is counted. The message prints once,
+                        // on the 20th such failure, roughly twenty seconds in.
                         if (count == 20)
                             Console.WriteLine("Waited too long for the connection to restore.");
                         Thread.Sleep(1000);

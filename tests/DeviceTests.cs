@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -92,5 +93,28 @@ public class DeviceTests : IClassFixture<DeviceFixture>
         Assert.NotEqual(0, dm3xx.FileTransChecksum(new byte[16]));
         Assert.Equal(0, dm3xx.FileTransChecksum(MD5.HashData(file)));
         Assert.Equal(file, File.ReadAllBytes(DeviceFixture.folder + "/uploads/fw.bin"));
+    }
+}
+
+public class LinkTests
+{
+    [Fact]
+    public void JobsOverSerial()
+    {
+        string tty = DeviceFixture.folder + "/tty";
+        Process socat = Process.Start("socat", $"pty,raw,echo=0,link={tty}DEV pty,raw,echo=0,link={tty}PC");
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(tty + "DEV") && File.Exists(tty + "PC"), 5000));
+            Device device = DeviceFixture.StartDevice(tty + "DEV");
+            Dm3xx dm3xx = Dm3xx.Probe(new MsgParser(new ConnectionSerial(tty + "PC")));
+            Assert.Equal("2801", dm3xx.dst);
+            Assert.Equal("SN0042", dm3xx.GetSerial(0));
+            device.Stop();
+        }
+        finally
+        {
+            socat.Kill();
+        }
     }
 }

@@ -78,3 +78,30 @@ public class MsgTests
         Assert.Equal("2801->1001 cmd-set=00 cmd-id=5A data 07", reply.ToString());
     }
 }
+
+public class ConnectionRetryTests
+{
+    // Opens at the third try only; a read before that throws, as a closed port's does.
+    class LateConnection : ConnectionRetry
+    {
+        int opens;
+
+        public override bool OpenConnection()
+        {
+            return ++opens == 3;
+        }
+
+        public override int RawRead(byte[] buffer, int offset, int length)
+        {
+            return opens == 3 ? 1 : throw new IOException();
+        }
+    }
+
+    [Fact]
+    public void OpenThatFailsIsWaitedOnAndRetried()
+    {
+        DateTime start = DateTime.UtcNow;
+        Assert.Equal(1, new LateConnection().Read(new byte[1], 0, 1));
+        Assert.True(DateTime.UtcNow - start >= TimeSpan.FromSeconds(2));
+    }
+}

@@ -188,7 +188,10 @@ namespace Duml
 
         public override bool OpenConnection()
         {
-            // Connect throws on failure, and Read catches that and retries after a second.
+            // Connect throws on failure, and Read catches that and retries after a second. A
+            // socket connects once only, so each open connects a fresh one.
+            socket.Close();
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             socket.Connect(host, port);
             return true;
         }

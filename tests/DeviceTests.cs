@@ -99,6 +99,22 @@ public class DeviceTests : IClassFixture<DeviceFixture>
 public class LinkTests
 {
     [Fact]
+    public async Task SocketReconnectsToADeviceStartedAgain()
+    {
+        int port = DeviceFixture.FreePort();
+        Device first = DeviceFixture.StartDevice(port.ToString());
+        Dm3xx dm3xx = new Dm3xx(new MsgParser(new ConnectionSocket("127.0.0.1", port)), "2801");
+        Assert.Equal("SN0042", dm3xx.GetSerial(0));
+        first.Stop();
+        // Time for the reading thread to see the link close.
+        Thread.Sleep(500);
+        DeviceFixture.StartDevice(port.ToString(), "SN0043");
+        Task<string> serial = Task.Run(() => dm3xx.GetSerial(0));
+        Assert.Same(serial, await Task.WhenAny(serial, Task.Delay(15000)));
+        Assert.Equal("SN0043", await serial);
+    }
+
+    [Fact]
     public void JobsOverSerial()
     {
         string tty = DeviceFixture.folder + "/tty";

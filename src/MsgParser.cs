@@ -58,7 +58,7 @@ namespace Duml
                     // A frame cut short waits for the rest.
                     if (length == 0 || length > count - start)
                         break;
-                    Msg msg = length < 0 ? null : Msg.FromBytes(buffer, start, length);
+                    Msg msg = Msg.FromBytes(buffer, start, count - start);
                     if (msg == null)
                     {
                         // No frame starts here: skip to the next byte.

@@ -144,10 +144,11 @@ namespace Duml
                     transfer.Write(p, 5, p.Length - 5);
                     return new byte[] { 0 };
                 case 0x2A when p[0] == 3:
-                    if (transfer == null || transfer.Length != transferSize ||
-                        !MD5.HashData(transfer.ToArray()).SequenceEqual(p.Skip(1)))
+                    byte[] received = transfer?.ToArray();
+                    if (received == null || received.Length != transferSize ||
+                        !MD5.HashData(received).SequenceEqual(p.Skip(1)))
                         return new byte[] { 1 };
-                    File.WriteAllBytes(Path.Combine(uploadFolder, transferName), transfer.ToArray());
+                    File.WriteAllBytes(Path.Combine(uploadFolder, transferName), received);
                     return new byte[] { 0 };
                 case 0x4F:
                     if (p[0] < 1 || p[0] > 3)

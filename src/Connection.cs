@@ -119,7 +119,7 @@ namespace Duml
         // Port name is like "COM4"
         public ConnectionSerial(string port)
         {
-            serialPort = new System.IO.Ports.SerialPort(new System.ComponentModel.Container());
+            serialPort = new SerialPort();
             // Only the baud rate is set. All other line settings keep the SerialPort defaults.
             serialPort.BaudRate = 115200;
             serialPort.PortName = port;

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 
 namespace Duml
@@ -22,7 +21,7 @@ namespace Duml
                 Msg response = msgParser.Send(new Msg("1001", dst, 0x40, 0x0, 0x00), 100);
                 if (response != null)
                 {
-                    System.Console.WriteLine("Device found: " + dst);
+                    Console.WriteLine("Device found: " + dst);
                     return new Dm3xx(msgParser, dst);
                 }
             }
